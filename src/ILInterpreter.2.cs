@@ -295,6 +295,11 @@ public partial class ILInterpreter
             // Reports ValueType, not the runtime type of the wrapped value.
             return typeof(ValueType);
         }
+
+        public HandleValue(object wrappedObject)
+        {
+            this.wrappedObject = wrappedObject;
+        }
     }
 
     private sealed partial class ArrayAdapter : CellHandle
@@ -322,6 +327,11 @@ public partial class ILInterpreter
             // The clone refers to the same array instance, so element writes are visible through
             // both.
             return new ArrayAdapter(arrayValue);
+        }
+
+        public ArrayAdapter(Array arrayValue)
+        {
+            this.arrayValue = arrayValue;
         }
     }
 
@@ -374,6 +384,11 @@ public partial class ILInterpreter
         {
             // Tests only whether an inner adapter is present, not its value.
             return innerAdapter != null;
+        }
+
+        public ForwardingAdapter(StackValue innerAdapter)
+        {
+            this.innerAdapter = innerAdapter;
         }
     }
 
@@ -454,6 +469,11 @@ public partial class ILInterpreter
         {
             Thread.MemoryBarrier();
             guardedInner.SetValue(value);
+        }
+
+        public BarrierValueWrapper(StackValue guardedInner)
+        {
+            this.guardedInner = guardedInner;
         }
     }
 }

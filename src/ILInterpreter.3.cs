@@ -147,6 +147,12 @@ public partial class ILInterpreter
         {
             return field.FieldType;
         }
+
+        public FieldStoreOperation(System.Reflection.FieldInfo field, StackValue owner)
+        {
+            this.field = field;
+            this.owner = owner;
+        }
     }
 
     private sealed partial class ArrayAccess : Accessor
@@ -223,6 +229,12 @@ public partial class ILInterpreter
         public override StackValue Clone()
         {
             return new ArrayAccess(array, index);
+        }
+
+        public ArrayAccess(Array array, int index)
+        {
+            this.array = array;
+            this.index = index;
         }
     }
 
@@ -501,6 +513,12 @@ public partial class ILInterpreter
         {
             return target.GetTypeCode();
         }
+
+        public NativeUIntValue(nuint address)
+        {
+            this.address = address;
+            target = CreateUIntPtrValue(this.address);
+        }
     }
 
     private sealed partial class EnumValue : CellHandle
@@ -660,6 +678,12 @@ public partial class ILInterpreter
             // it.
             return new EnumValue(enumValue);
         }
+
+        public EnumValue(Enum enumValue)
+        {
+            this.enumValue = enumValue;
+            underlying = CreateEnumValue(this.enumValue);
+        }
     }
 
     private sealed partial class PointerValue : Accessor
@@ -696,6 +720,33 @@ public partial class ILInterpreter
             var bytes = System.BitConverter.GetBytes(System.Runtime.InteropServices.Marshal.ReadInt64(address));
 
             return System.BitConverter.ToDouble(bytes, 0);
+        }
+
+        public override StackValue Clone()
+        {
+            return new PointerValue(address, elementType);
+        }
+
+        public override object GetRawValue()
+        {
+            return System.Runtime.InteropServices.Marshal.PtrToStructure(address, elementType);
+        }
+
+        public override void SetValue(object value)
+        {
+            // The value is converted to the element type first, so only that many bytes are written.
+            System.Runtime.InteropServices.Marshal.StructureToPtr(Convert.ChangeType(value, elementType), address, false);
+        }
+
+        public override Type GetClrType()
+        {
+            return elementType;
+        }
+
+        public PointerValue(nint address, Type elementType)
+        {
+            this.address = address;
+            this.elementType = elementType;
         }
     }
 }

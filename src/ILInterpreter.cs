@@ -1,9 +1,12 @@
 using System;
+using System.Reflection;
 
 public partial class ILInterpreter
 {
 	private sealed partial class DoubleValue : CellHandle
 	{
+		private double bdp;
+
 		/// <summary>
 		/// Floating division never throws: 1/0 gives positive infinity and 0/0 gives NaN.
 		/// </summary>
@@ -203,6 +206,11 @@ public partial class ILInterpreter
 			return new DoubleValue(x + y);
 		}
 
+		public override void SetValue(object obj)
+		{
+			bdp = Convert.ToDouble(obj);
+		}
+
 		public DoubleValue(double value)
 		{
 			bdp = value;
@@ -253,6 +261,11 @@ public partial class ILInterpreter
 		public override Type GetClrType()
 		{
 			return typeof(string);
+		}
+
+		public StringValue(string text)
+		{
+			this.text = text;
 		}
 	}
 
@@ -320,6 +333,11 @@ public partial class ILInterpreter
 		{
 			return value;
 		}
+
+		public Int16Value(short value)
+		{
+			this.value = value;
+		}
 	}
 
 	private sealed partial class UInt16Value : StackValue
@@ -380,6 +398,11 @@ public partial class ILInterpreter
 		{
 			return value;
 		}
+
+		public UInt16Value(ushort value)
+		{
+			this.value = value;
+		}
 	}
 
 	private sealed partial class BoolValue : StackValue
@@ -412,6 +435,11 @@ public partial class ILInterpreter
 		public override void SetValue(object obj)
 		{
 			value = Convert.ToBoolean(obj);
+		}
+
+		public BoolValue(bool value)
+		{
+			this.value = value;
 		}
 	}
 
@@ -667,6 +695,11 @@ public partial class ILInterpreter
 		{
 			return (byte)value;
 		}
+
+		public UInt32Value(uint value)
+		{
+			this.value = value;
+		}
 	}
 
 	private sealed class UInt64Value : StackValue
@@ -802,6 +835,11 @@ public partial class ILInterpreter
 			}
 			return new Int32Value(result);
 		}
+
+		public NullValue(object value)
+		{
+			this.value = value;
+		}
 	}
 
 	private sealed partial class CompareOps : CellHandle
@@ -846,6 +884,286 @@ public partial class ILInterpreter
 		public override IntPtr ToIntPtr()
 		{
 			return inner.ToIntPtr();
+		}
+	}
+
+	private abstract class StackValue
+	{
+		public abstract StackValue Clone();
+
+		public abstract object GetRawValue();
+
+		public abstract void SetValue(object obj);
+
+		/// <summary>
+		/// The value in stack form. A kind that is not a CellHandle reads every value that it
+		/// does not read itself through this widened cell.
+		/// </summary>
+		public abstract CellHandle AsNumeric();
+
+		public virtual Type GetClrType()
+		{
+			object raw = GetRawValue();
+			return raw == null ? typeof(object) : raw.GetType();
+		}
+
+		public virtual TypeCode GetTypeCode()
+		{
+			return Type.GetTypeCode(GetClrType());
+		}
+
+		public virtual StackValue Resolve()
+		{
+			return this;
+		}
+
+		public virtual bool IsAccessor()
+		{
+			return false;
+		}
+
+		/// <summary>
+		/// Sets the field on the raw value itself, so a boxed struct changes in place.
+		/// </summary>
+		public virtual void SetFieldValue(FieldInfo field, object value)
+		{
+			field.SetValue(GetRawValue(), value);
+		}
+
+		/// <summary>
+		/// Boxes the value as the given primitive type through the matching read. With the flag set
+		/// an integer target is checked, and Convert throws OverflowException when the value does
+		/// not fit. A type that is not primitive gets the raw value.
+		/// </summary>
+		public virtual object ConvertTo(Type type, bool flag)
+		{
+			if (type == typeof(IntPtr))
+			{
+				return ToIntPtr();
+			}
+			if (type == typeof(UIntPtr))
+			{
+				return ToNativeUInt();
+			}
+			if (!type.IsPrimitive)
+			{
+				return GetRawValue();
+			}
+			TypeCode code = Type.GetTypeCode(type);
+			if (flag && code != TypeCode.Boolean && code != TypeCode.Single && code != TypeCode.Double)
+			{
+				return Convert.ChangeType(ToInt642(), type);
+			}
+			switch (code)
+			{
+				case TypeCode.Boolean:
+					return ToBoolean();
+				case TypeCode.Char:
+					return ToChar();
+				case TypeCode.SByte:
+					return ToSByte();
+				case TypeCode.Byte:
+					return ToByte();
+				case TypeCode.Int16:
+					return ToInt16();
+				case TypeCode.UInt16:
+					return ToUInt16();
+				case TypeCode.Int32:
+					return ToInt322();
+				case TypeCode.UInt32:
+					return ToUInt32();
+				case TypeCode.Int64:
+					return ToInt642();
+				case TypeCode.UInt64:
+					return ToUInt64();
+				case TypeCode.Single:
+					return ToSingle();
+				default:
+					return ToDouble();
+			}
+		}
+
+		public virtual long ToInt642()
+		{
+			return AsNumeric().ToInt642();
+		}
+
+		public virtual double ToDouble()
+		{
+			return AsNumeric().ToDouble();
+		}
+
+		public virtual bool ToBoolean()
+		{
+			return ToInt642() != 0;
+		}
+
+		public virtual byte ToByte()
+		{
+			return unchecked((byte)ToInt642());
+		}
+
+		public virtual sbyte ToSByte()
+		{
+			return unchecked((sbyte)ToInt642());
+		}
+
+		public virtual short ToInt16()
+		{
+			return unchecked((short)ToInt642());
+		}
+
+		public virtual ushort ToUInt16()
+		{
+			return unchecked((ushort)ToInt642());
+		}
+
+		public virtual char ToChar()
+		{
+			return (char)ToUInt16();
+		}
+
+		public virtual int ToInt322()
+		{
+			return unchecked((int)ToInt642());
+		}
+
+		public virtual uint ToUInt32()
+		{
+			return unchecked((uint)ToInt642());
+		}
+
+		public virtual ulong ToUInt64()
+		{
+			return unchecked((ulong)ToInt642());
+		}
+
+		public virtual float ToSingle()
+		{
+			return (float)ToDouble();
+		}
+
+		/// <summary>
+		/// Same split as DoubleValue's: through int on a 4-byte pointer size, through long
+		/// otherwise.
+		/// </summary>
+		public virtual IntPtr ToIntPtr()
+		{
+			long result;
+			if (IntPtr.Size == 4)
+			{
+				result = ToInt322();
+			}
+			else
+			{
+				result = ToInt642();
+			}
+			return new IntPtr(result);
+		}
+
+		public virtual nint AsIntPtr()
+		{
+			return ToIntPtr();
+		}
+
+		public virtual UIntPtr ToNativeUInt()
+		{
+			ulong result;
+			if (IntPtr.Size == 4)
+			{
+				result = ToUInt32();
+			}
+			else
+			{
+				result = ToUInt64();
+			}
+			return new UIntPtr(result);
+		}
+
+		public virtual unsafe void* ToPointer2()
+		{
+			return ((IntPtr)AsIntPtr()).ToPointer();
+		}
+	}
+
+	/// <summary>
+	/// A value in stack form: it is its own numeric cell and reads its own raw value.
+	/// </summary>
+	private abstract class CellHandle : StackValue
+	{
+		public override CellHandle AsNumeric()
+		{
+			return this;
+		}
+
+		public override long ToInt642()
+		{
+			return Convert.ToInt64(GetRawValue());
+		}
+
+		public override double ToDouble()
+		{
+			return Convert.ToDouble(GetRawValue());
+		}
+	}
+
+	private sealed class Int32Value : CellHandle
+	{
+		private int value;
+
+		public override StackValue Clone()
+		{
+			return new Int32Value(value);
+		}
+
+		public override object GetRawValue()
+		{
+			return value;
+		}
+
+		public override void SetValue(object obj)
+		{
+			value = Convert.ToInt32(obj);
+		}
+
+		public override long ToInt642()
+		{
+			return value;
+		}
+
+		public Int32Value(int value)
+		{
+			this.value = value;
+		}
+	}
+
+	private sealed class Int64Value : CellHandle
+	{
+		private long value;
+
+		public override StackValue Clone()
+		{
+			return new Int64Value(value);
+		}
+
+		public override object GetRawValue()
+		{
+			return value;
+		}
+
+		public override void SetValue(object obj)
+		{
+			value = Convert.ToInt64(obj);
+		}
+
+		public override long ToInt642()
+		{
+			return value;
+		}
+
+		public Int64Value(long value)
+		{
+			this.value = value;
 		}
 	}
 }
