@@ -25,8 +25,8 @@ public partial class ILInterpreter
 
         public override bool ToBoolean()
         {
-            // The result depends on whether a box is held, not on the address it holds.
-            return boxedValue != null;
+            // The result depends on the address the box holds, so a null pointer is false.
+            return inner.ToBoolean();
         }
 
         public override void SetValue(object value)

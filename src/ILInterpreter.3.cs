@@ -90,7 +90,7 @@ public partial class ILInterpreter
 
         public override bool ToBoolean()
         {
-            return !(primary is null);
+            return primary.ToBoolean();
         }
 
         public override StackValue Clone()

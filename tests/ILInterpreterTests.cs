@@ -72,6 +72,8 @@ public partial class ILInterpreter
 				p.SetValue(((CompareOps)sum).GetRawValue());
 				Assert.Equal((long)buffer + 8, p.ToInt642());
 				Assert.Equal(TypeCode.UInt64, p.GetTypeCode());
+				Assert.True(p.ToBoolean());
+				Assert.False(PointerTo(IntPtr.Zero, typeof(int*)).ToBoolean());
 			}
 			finally
 			{
@@ -227,6 +229,8 @@ public partial class ILInterpreter
 			Assert.Equal((short)7, primary.GetRawValue());
 			Assert.Equal((short)7, secondary.GetRawValue());
 			Assert.True(dual.IsAccessor());
+			Assert.True(dual.ToBoolean());
+			Assert.False(new DualValueAccessor(new Int32Value(0), new NullValue(null)).ToBoolean());
 
 			HandleValue inner = new HandleValue(new Point());
 			ForwardingAdapter forward = new ForwardingAdapter(inner);
