@@ -10,12 +10,12 @@ public partial class ILInterpreter
 		StackValue two = new DoubleValue(2.0);
 		Console.WriteLine("7 / 2 = " + DoubleValue.Divide(seven, two, false).ToDouble());
 		Console.WriteLine("7 / 0 = " + DoubleValue.Divide(seven, new Int32Value(0), false).ToDouble());
-		Console.WriteLine("compare 7 with 2 = " + DoubleValue.Compare(seven, two, false).ToInt322() + " (32: greater)");
+		Console.WriteLine("compare 7 with 2 = " + DoubleValue.Compare(seven, two, false).ToInt32() + " (32: greater)");
 
 		IntPtr buffer = Marshal.AllocHGlobal(16);
 		CompareOps pointer = new CompareOps(Pointer.Box(buffer.ToPointer(), typeof(int*)), typeof(int*));
 		StackValue moved = CompareOps.AddPointerValues(pointer, new Int32Value(8), false, false);
-		Console.WriteLine("pointer + 8 is " + (moved.ToInt642() - buffer) + " bytes past the buffer, as " + moved.GetClrType());
+		Console.WriteLine("pointer + 8 is " + (moved.ToInt64() - buffer) + " bytes past the buffer, as " + moved.GetClrType());
 		Marshal.FreeHGlobal(buffer);
 
 		byte[] bytes = new byte[1];
@@ -37,6 +37,6 @@ public partial class ILInterpreter
 		Console.WriteLine("pairs[1] = " + pairs[1]);
 
 		StackValue day = new EnumValue(DayOfWeek.Friday);
-		Console.WriteLine(day.GetRawValue() + " reads as " + day.Resolve().ToInt322());
+		Console.WriteLine(day.GetRawValue() + " reads as " + day.Resolve().ToInt32());
 	}
 }

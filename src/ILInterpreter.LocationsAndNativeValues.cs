@@ -26,9 +26,9 @@ public partial class ILInterpreter
             return this.guardedInner.GetTypeCode();
         }
 
-        public override long ToInt642()
+        public override long ToInt64()
         {
-            var value = guardedInner.ToInt642();
+            var value = guardedInner.ToInt64();
             System.Threading.Thread.MemoryBarrier();
 
             return value;
@@ -39,9 +39,9 @@ public partial class ILInterpreter
             return this.guardedInner.GetClrType();
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
-            var value = guardedInner.ToInt322();
+            var value = guardedInner.ToInt32();
             System.Threading.Thread.MemoryBarrier();
 
             return value;
@@ -286,7 +286,7 @@ public partial class ILInterpreter
         /// Integer and floating conversions go through the width-matched mirror, while the pointer
         /// and raw value come from the stored address.
         /// </summary>
-        public override long ToInt642() => this.target.ToInt642();
+        public override long ToInt64() => this.target.ToInt64();
 
         private static StackValue CreatePointerValue(IntPtr value)
         {
@@ -328,9 +328,9 @@ public partial class ILInterpreter
             return target.ToUInt64();
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
-            return target.ToInt322();
+            return target.ToInt32();
         }
 
         public override bool ToBoolean()
@@ -368,7 +368,7 @@ public partial class ILInterpreter
             return target.ToSingle();
         }
 
-        public override unsafe void* ToPointer2()
+        public override unsafe void* ToPointer()
         {
             return ((IntPtr)address).ToPointer();
         }
@@ -447,7 +447,7 @@ public partial class ILInterpreter
             return new NativeUIntValue(address);
         }
 
-        public override unsafe void* ToPointer2()
+        public override unsafe void* ToPointer()
         {
             return ((UIntPtr)address).ToPointer();
         }
@@ -462,9 +462,9 @@ public partial class ILInterpreter
             return target.ToUInt32();
         }
 
-        public override long ToInt642()
+        public override long ToInt64()
         {
-            return target.ToInt642();
+            return target.ToInt64();
         }
 
         public override ulong ToUInt64()
@@ -499,9 +499,9 @@ public partial class ILInterpreter
             return target.ConvertTo(type, flag);
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
-            return target.ToInt322();
+            return target.ToInt32();
         }
 
         public override ushort ToUInt16()
@@ -553,9 +553,9 @@ public partial class ILInterpreter
             return new UIntPtr(value);
         }
 
-        public override long ToInt642()
+        public override long ToInt64()
         {
-            return underlying.ToInt642();
+            return underlying.ToInt64();
         }
 
         public override double ToDouble()
@@ -603,11 +603,11 @@ public partial class ILInterpreter
             // either width.
             if (IntPtr.Size != 4)
             {
-                value = ToInt642();
+                value = ToInt64();
             }
             else
             {
-                value = ToInt322();
+                value = ToInt32();
             }
 
             return new IntPtr(value);
@@ -623,9 +623,9 @@ public partial class ILInterpreter
             return underlying.ToUInt64();
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
-            return underlying.ToInt322();
+            return underlying.ToInt32();
         }
 
         public override uint ToUInt32()
@@ -700,7 +700,7 @@ public partial class ILInterpreter
             return (char)value;
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
             return System.Runtime.InteropServices.Marshal.ReadInt32(address);
         }

@@ -18,9 +18,9 @@ public partial class ILInterpreter
             return inner.ToByte();
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
-            return inner.ToInt322();
+            return inner.ToInt32();
         }
 
         public override bool ToBoolean()
@@ -57,8 +57,8 @@ public partial class ILInterpreter
                 }
                 else
                 {
-                    int x = left.ToInt322();
-                    int y = right.ToInt322();
+                    int x = left.ToInt32();
+                    int y = right.ToInt32();
                     sum = checkOverflow ? checked(x + y) : unchecked(x + y);
                 }
                 address = new IntPtr(sum);
@@ -74,8 +74,8 @@ public partial class ILInterpreter
                 }
                 else
                 {
-                    long x = left.ToInt642();
-                    long y = right.ToInt642();
+                    long x = left.ToInt64();
+                    long y = right.ToInt64();
                     sum = checkOverflow ? checked(x + y) : unchecked(x + y);
                 }
                 // In a 32-bit process new IntPtr(long) throws OverflowException when the value
@@ -122,8 +122,8 @@ public partial class ILInterpreter
                 }
                 else
                 {
-                    int x = left.ToInt322();
-                    int y = right.ToInt322();
+                    int x = left.ToInt32();
+                    int y = right.ToInt32();
                     difference = checkOverflow ? checked(x - y) : unchecked(x - y);
                 }
                 address = new IntPtr(difference);
@@ -139,8 +139,8 @@ public partial class ILInterpreter
                 }
                 else
                 {
-                    long x = left.ToInt642();
-                    long y = right.ToInt642();
+                    long x = left.ToInt64();
+                    long y = right.ToInt64();
                     difference = checkOverflow ? checked(x - y) : unchecked(x - y);
                 }
                 address = new IntPtr(difference);
@@ -180,8 +180,8 @@ public partial class ILInterpreter
                 }
                 else
                 {
-                    int x = left.ToInt322();
-                    int y = right.ToInt322();
+                    int x = left.ToInt32();
+                    int y = right.ToInt32();
                     result = x == y ? CompareResultEqual : (x < y ? CompareResultLess : CompareResultGreater);
                 }
             }
@@ -195,8 +195,8 @@ public partial class ILInterpreter
                 }
                 else
                 {
-                    long x = left.ToInt642();
-                    long y = right.ToInt642();
+                    long x = left.ToInt64();
+                    long y = right.ToInt64();
                     result = x == y ? CompareResultEqual : (x < y ? CompareResultLess : CompareResultGreater);
                 }
             }
@@ -213,9 +213,9 @@ public partial class ILInterpreter
             return inner.ToSByte();
         }
 
-        public override long ToInt642()
+        public override long ToInt64()
         {
-            return inner.ToInt642();
+            return inner.ToInt64();
         }
 
         public override double ToDouble()
@@ -223,7 +223,7 @@ public partial class ILInterpreter
             return inner.ToDouble();
         }
 
-        public override unsafe void* ToPointer2()
+        public override unsafe void* ToPointer()
         {
             return Pointer.Unbox(boxedValue);
         }

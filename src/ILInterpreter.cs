@@ -57,7 +57,7 @@ public partial class ILInterpreter
 			return TypeCode.Double;
 		}
 
-		public override long ToInt642()
+		public override long ToInt64()
 		{
 			return (long)bdp;
 		}
@@ -95,7 +95,7 @@ public partial class ILInterpreter
 			return (uint)bdp;
 		}
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{
 			return (int)bdp;
 		}
@@ -281,7 +281,7 @@ public partial class ILInterpreter
 			return (ushort)value;
 		}
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{
 			return value;
 		}
@@ -307,7 +307,7 @@ public partial class ILInterpreter
 		/// </summary>
 		public override CellHandle AsNumeric()
 		{
-			return new Int32Value(ToInt322());
+			return new Int32Value(ToInt32());
 		}
 
 		public override byte ToByte()
@@ -356,7 +356,7 @@ public partial class ILInterpreter
 
 		public override CellHandle AsNumeric()
 		{
-			return new Int32Value(ToInt322());
+			return new Int32Value(ToInt32());
 		}
 
 		public override sbyte ToSByte()
@@ -394,7 +394,7 @@ public partial class ILInterpreter
 			return (short)value;
 		}
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{
 			return value;
 		}
@@ -416,7 +416,7 @@ public partial class ILInterpreter
 
 		public override CellHandle AsNumeric()
 		{
-			return new Int32Value(ToInt322());
+			return new Int32Value(ToInt32());
 		}
 
 		public override object GetRawValue()
@@ -427,7 +427,7 @@ public partial class ILInterpreter
 		/// <summary>
 		/// True maps to 1 and false to 0, so arithmetic on a flag sees an integer.
 		/// </summary>
-		public override int ToInt322()
+		public override int ToInt32()
 		{
 			return value ? 1 : 0;
 		}
@@ -447,7 +447,7 @@ public partial class ILInterpreter
 	{
 		private char value;
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{
 			return value;
 		}
@@ -477,7 +477,7 @@ public partial class ILInterpreter
 
 		public override CellHandle AsNumeric()
 		{
-			return new Int32Value(ToInt322());
+			return new Int32Value(ToInt32());
 		}
 
 		public override uint ToUInt32()
@@ -520,7 +520,7 @@ public partial class ILInterpreter
 			value = Convert.ToByte(obj);
 		}
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{
 			return value;
 		}
@@ -532,7 +532,7 @@ public partial class ILInterpreter
 
 		public override CellHandle AsNumeric()
 		{
-			return new Int32Value(ToInt322());
+			return new Int32Value(ToInt32());
 		}
 
 		public override StackValue Clone()
@@ -608,7 +608,7 @@ public partial class ILInterpreter
 			value = Convert.ToSByte(obj);
 		}
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{
 			return value;
 		}
@@ -620,7 +620,7 @@ public partial class ILInterpreter
 
 		public override CellHandle AsNumeric()
 		{
-			return new Int32Value(ToInt322());
+			return new Int32Value(ToInt32());
 		}
 
 		public override short ToInt16()
@@ -648,7 +648,7 @@ public partial class ILInterpreter
 			return (short)value;
 		}
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{
 			return (int)value;
 		}
@@ -668,7 +668,7 @@ public partial class ILInterpreter
 		/// </summary>
 		public override CellHandle AsNumeric()
 		{
-			return new Int32Value(ToInt322());
+			return new Int32Value(ToInt32());
 		}
 
 		public override uint ToUInt32()
@@ -711,7 +711,7 @@ public partial class ILInterpreter
 			return (ushort)value;
 		}
 
-		public override long ToInt642()
+		public override long ToInt64()
 		{
 			return (long)value;
 		}
@@ -731,7 +731,7 @@ public partial class ILInterpreter
 		/// </summary>
 		public override CellHandle AsNumeric()
 		{
-			return new Int64Value(ToInt642());
+			return new Int64Value(ToInt64());
 		}
 
 		public override uint ToUInt32()
@@ -749,7 +749,7 @@ public partial class ILInterpreter
 			return new UInt64Value(value);
 		}
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{
 			return (int)value;
 		}
@@ -952,7 +952,7 @@ public partial class ILInterpreter
 			TypeCode code = Type.GetTypeCode(type);
 			if (flag && code != TypeCode.Boolean && code != TypeCode.Single && code != TypeCode.Double)
 			{
-				return Convert.ChangeType(ToInt642(), type);
+				return Convert.ChangeType(ToInt64(), type);
 			}
 			switch (code)
 			{
@@ -969,11 +969,11 @@ public partial class ILInterpreter
 				case TypeCode.UInt16:
 					return ToUInt16();
 				case TypeCode.Int32:
-					return ToInt322();
+					return ToInt32();
 				case TypeCode.UInt32:
 					return ToUInt32();
 				case TypeCode.Int64:
-					return ToInt642();
+					return ToInt64();
 				case TypeCode.UInt64:
 					return ToUInt64();
 				case TypeCode.Single:
@@ -983,9 +983,9 @@ public partial class ILInterpreter
 			}
 		}
 
-		public virtual long ToInt642()
+		public virtual long ToInt64()
 		{
-			return AsNumeric().ToInt642();
+			return AsNumeric().ToInt64();
 		}
 
 		public virtual double ToDouble()
@@ -995,27 +995,27 @@ public partial class ILInterpreter
 
 		public virtual bool ToBoolean()
 		{
-			return ToInt642() != 0;
+			return ToInt64() != 0;
 		}
 
 		public virtual byte ToByte()
 		{
-			return unchecked((byte)ToInt642());
+			return unchecked((byte)ToInt64());
 		}
 
 		public virtual sbyte ToSByte()
 		{
-			return unchecked((sbyte)ToInt642());
+			return unchecked((sbyte)ToInt64());
 		}
 
 		public virtual short ToInt16()
 		{
-			return unchecked((short)ToInt642());
+			return unchecked((short)ToInt64());
 		}
 
 		public virtual ushort ToUInt16()
 		{
-			return unchecked((ushort)ToInt642());
+			return unchecked((ushort)ToInt64());
 		}
 
 		public virtual char ToChar()
@@ -1023,19 +1023,19 @@ public partial class ILInterpreter
 			return (char)ToUInt16();
 		}
 
-		public virtual int ToInt322()
+		public virtual int ToInt32()
 		{
-			return unchecked((int)ToInt642());
+			return unchecked((int)ToInt64());
 		}
 
 		public virtual uint ToUInt32()
 		{
-			return unchecked((uint)ToInt642());
+			return unchecked((uint)ToInt64());
 		}
 
 		public virtual ulong ToUInt64()
 		{
-			return unchecked((ulong)ToInt642());
+			return unchecked((ulong)ToInt64());
 		}
 
 		public virtual float ToSingle()
@@ -1052,11 +1052,11 @@ public partial class ILInterpreter
 			long result;
 			if (IntPtr.Size == 4)
 			{
-				result = ToInt322();
+				result = ToInt32();
 			}
 			else
 			{
-				result = ToInt642();
+				result = ToInt64();
 			}
 			return new IntPtr(result);
 		}
@@ -1080,7 +1080,7 @@ public partial class ILInterpreter
 			return new UIntPtr(result);
 		}
 
-		public virtual unsafe void* ToPointer2()
+		public virtual unsafe void* ToPointer()
 		{
 			return ((IntPtr)AsIntPtr()).ToPointer();
 		}
@@ -1096,7 +1096,7 @@ public partial class ILInterpreter
 			return this;
 		}
 
-		public override long ToInt642()
+		public override long ToInt64()
 		{
 			return Convert.ToInt64(GetRawValue());
 		}
@@ -1126,7 +1126,7 @@ public partial class ILInterpreter
 			value = Convert.ToInt32(obj);
 		}
 
-		public override long ToInt642()
+		public override long ToInt64()
 		{
 			return value;
 		}
@@ -1156,7 +1156,7 @@ public partial class ILInterpreter
 			value = Convert.ToInt64(obj);
 		}
 
-		public override long ToInt642()
+		public override long ToInt64()
 		{
 			return value;
 		}

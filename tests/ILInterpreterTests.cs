@@ -42,11 +42,11 @@ public partial class ILInterpreter
 			Assert.Equal(5.5, DoubleValue.Add(new EnumValue(DayOfWeek.Friday), new DoubleValue(0.5), false, true).ToDouble());
 			Assert.Equal(1.5, DoubleValue.Subtract(new DoubleValue(2.5), new Int64Value(1), false, false).ToDouble());
 			Assert.Equal(-2.5, DoubleValue.Negate(new DoubleValue(2.5)).ToDouble());
-			Assert.Equal(4, DoubleValue.Compare(new DoubleValue(2), new Int32Value(2), false).ToInt322());
-			Assert.Equal(32, DoubleValue.Compare(new DoubleValue(3), new DoubleValue(2), false).ToInt322());
-			Assert.Equal(64, DoubleValue.Compare(new DoubleValue(1), new DoubleValue(2), false).ToInt322());
-			Assert.Equal(64, DoubleValue.Compare(new DoubleValue(double.NaN), new DoubleValue(2), false).ToInt322());
-			Assert.Equal(64, DoubleValue.Compare(new DoubleValue(2), new DoubleValue(double.NaN), false).ToInt322());
+			Assert.Equal(4, DoubleValue.Compare(new DoubleValue(2), new Int32Value(2), false).ToInt32());
+			Assert.Equal(32, DoubleValue.Compare(new DoubleValue(3), new DoubleValue(2), false).ToInt32());
+			Assert.Equal(64, DoubleValue.Compare(new DoubleValue(1), new DoubleValue(2), false).ToInt32());
+			Assert.Equal(64, DoubleValue.Compare(new DoubleValue(double.NaN), new DoubleValue(2), false).ToInt32());
+			Assert.Equal(64, DoubleValue.Compare(new DoubleValue(2), new DoubleValue(double.NaN), false).ToInt32());
 		}
 
 		[Fact]
@@ -60,17 +60,17 @@ public partial class ILInterpreter
 				Assert.Equal(buffer + 8, sum.ToIntPtr());
 				Assert.Equal(typeof(int*), sum.GetClrType());
 				Assert.Equal(buffer + 8, CompareOps.AddPointerValues(new Int64Value(8), p, false, false).ToIntPtr());
-				Assert.Equal(8, CompareOps.SubtractPointerValues(sum, p, false, false).ToInt642());
-				Assert.Equal(64, CompareOps.CompareValues(p, sum, false).ToInt322());
-				Assert.Equal(4, CompareOps.CompareValues(p, p.Clone(), false).ToInt322());
+				Assert.Equal(8, CompareOps.SubtractPointerValues(sum, p, false, false).ToInt64());
+				Assert.Equal(64, CompareOps.CompareValues(p, sum, false).ToInt32());
+				Assert.Equal(4, CompareOps.CompareValues(p, p.Clone(), false).ToInt32());
 
 				CompareOps ones = PointerTo(new IntPtr(-1), typeof(int*));
-				Assert.Equal(32, CompareOps.CompareValues(ones, new Int32Value(1), true).ToInt322());
-				Assert.Equal(64, CompareOps.CompareValues(ones, new Int32Value(1), false).ToInt322());
+				Assert.Equal(32, CompareOps.CompareValues(ones, new Int32Value(1), true).ToInt32());
+				Assert.Equal(64, CompareOps.CompareValues(ones, new Int32Value(1), false).ToInt32());
 				Assert.Throws<OverflowException>(() => CompareOps.AddPointerValues(ones, new Int32Value(1), true, true));
 
 				p.SetValue(((CompareOps)sum).GetRawValue());
-				Assert.Equal((long)buffer + 8, p.ToInt642());
+				Assert.Equal((long)buffer + 8, p.ToInt64());
 				Assert.Equal(TypeCode.UInt64, p.GetTypeCode());
 				Assert.True(p.ToBoolean());
 				Assert.False(PointerTo(IntPtr.Zero, typeof(int*)).ToBoolean());
@@ -85,10 +85,10 @@ public partial class ILInterpreter
 		public void ObjectReferencesCompareAndTest()
 		{
 			object one = 1;
-			Assert.Equal(4, NullValue.CompareObjects(new NullValue(one), new NullValue(one)).ToInt322());
-			Assert.Equal(64, NullValue.CompareObjects(new NullValue(1), new NullValue(1)).ToInt322());
-			Assert.Equal(32, NullValue.CompareObjects(new NullValue(one), new NullValue(null)).ToInt322());
-			Assert.Equal(4, NullValue.CompareObjects(new NullValue(null), new NullValue(null)).ToInt322());
+			Assert.Equal(4, NullValue.CompareObjects(new NullValue(one), new NullValue(one)).ToInt32());
+			Assert.Equal(64, NullValue.CompareObjects(new NullValue(1), new NullValue(1)).ToInt32());
+			Assert.Equal(32, NullValue.CompareObjects(new NullValue(one), new NullValue(null)).ToInt32());
+			Assert.Equal(4, NullValue.CompareObjects(new NullValue(null), new NullValue(null)).ToInt32());
 
 			StringValue text = new StringValue("a");
 			text.SetValue(null);
@@ -109,8 +109,8 @@ public partial class ILInterpreter
 		{
 			Int16Value minusOne = new Int16Value(-1);
 			Assert.Equal(65535, minusOne.ToUInt16());
-			Assert.Equal(-1, Assert.IsType<Int32Value>(minusOne.AsNumeric()).ToInt322());
-			Assert.Equal(-1L, minusOne.ToInt642());
+			Assert.Equal(-1, Assert.IsType<Int32Value>(minusOne.AsNumeric()).ToInt32());
+			Assert.Equal(-1L, minusOne.ToInt64());
 			Assert.Equal(-1.0, minusOne.ToDouble());
 			Assert.Equal(typeof(short), minusOne.GetClrType());
 			Assert.Throws<OverflowException>(() => minusOne.SetValue(40000));
@@ -119,24 +119,24 @@ public partial class ILInterpreter
 			Assert.Equal(-1, new CharValue('\uFFFF').ToInt16());
 			Assert.Equal(4294967295u, new SByteValue(-1).ToUInt32());
 			Assert.Equal(-56, new ByteValue(200).ToSByte());
-			Assert.Equal(-1, Assert.IsType<Int32Value>(new UInt32Value(uint.MaxValue).AsNumeric()).ToInt322());
-			Assert.Equal(-1L, Assert.IsType<Int64Value>(new UInt64Value(ulong.MaxValue).AsNumeric()).ToInt642());
-			Assert.Equal(1L, new BoolValue(true).ToInt642());
+			Assert.Equal(-1, Assert.IsType<Int32Value>(new UInt32Value(uint.MaxValue).AsNumeric()).ToInt32());
+			Assert.Equal(-1L, Assert.IsType<Int64Value>(new UInt64Value(ulong.MaxValue).AsNumeric()).ToInt64());
+			Assert.Equal(1L, new BoolValue(true).ToInt64());
 		}
 
 		[Fact]
 		public void NativeSizeIntegersAndConversion()
 		{
 			NativeIntValue minusFive = new NativeIntValue(-5);
-			Assert.Equal(-5L, minusFive.ToInt642());
+			Assert.Equal(-5L, minusFive.ToInt64());
 			Assert.Equal(TypeCode.Int64, minusFive.GetTypeCode());
 			Assert.True(minusFive.ToBoolean());
 			Assert.False(new NativeIntValue(0).ToBoolean());
 			minusFive.SetValue((nint)7);
-			Assert.Equal(7L, minusFive.ToInt642());
+			Assert.Equal(7L, minusFive.ToInt64());
 
 			NativeUIntValue max = new NativeUIntValue(nuint.MaxValue);
-			Assert.Equal(-1L, max.ToInt642());
+			Assert.Equal(-1L, max.ToInt64());
 			Assert.Equal(nuint.MaxValue, max.ToNativeUInt());
 			Assert.Equal((nint)3, new DoubleValue(3.7).ToIntPtr());
 			Assert.Equal(nuint.MaxValue, new Int32Value(-1).ToNativeUInt());
@@ -151,19 +151,19 @@ public partial class ILInterpreter
 		public void EnumValues()
 		{
 			EnumValue friday = new EnumValue(DayOfWeek.Friday);
-			Assert.Equal(5, friday.ToInt322());
+			Assert.Equal(5, friday.ToInt32());
 			Assert.Equal(typeof(DayOfWeek), friday.GetClrType());
 			Assert.Equal(TypeCode.Int32, friday.GetTypeCode());
-			Assert.Equal(5, Assert.IsType<Int32Value>(friday.Resolve()).ToInt322());
+			Assert.Equal(5, Assert.IsType<Int32Value>(friday.Resolve()).ToInt32());
 
-			Assert.Equal(-1, new EnumValue(UIntKind.Max).ToInt322());
-			Assert.Equal(200, new EnumValue(ByteKind.High).ToInt322());
+			Assert.Equal(-1, new EnumValue(UIntKind.Max).ToInt32());
+			Assert.Equal(200, new EnumValue(ByteKind.High).ToInt32());
 			Assert.Equal(TypeCode.Int64, new EnumValue(LongKind.Big).GetTypeCode());
 			Assert.Equal(ulong.MaxValue, new EnumValue(ULongKind.Max).ToUInt64());
 
 			Assert.Throws<ArgumentException>(() => friday.SetValue(null));
 			friday.SetValue(LongKind.Big);
-			Assert.Equal(1L << 40, friday.ToInt642());
+			Assert.Equal(1L << 40, friday.ToInt64());
 			Assert.Equal(typeof(LongKind), friday.GetClrType());
 			Assert.Equal(TypeCode.Int64, friday.GetTypeCode());
 		}
@@ -192,7 +192,7 @@ public partial class ILInterpreter
 				StackValue clone = original.Clone();
 				Assert.Equal(original.GetRawValue(), clone.GetRawValue());
 				clone.SetValue(original is EnumValue ? DayOfWeek.Monday : 4);
-				Assert.Equal(3, original.ToInt322());
+				Assert.Equal(3, original.ToInt32());
 			}
 
 			Assert.Throws<InvalidOperationException>(() => new BarrierValueWrapper(new Int32Value(1)).Clone());
@@ -220,7 +220,7 @@ public partial class ILInterpreter
 			char[] chars = new char[1];
 			new ArrayAccess(chars, 0).SetValue(65);
 			Assert.Equal('A', chars[0]);
-			Assert.Equal(42, new ArrayAccess(new[] { 0, 42 }, 1).ToInt322());
+			Assert.Equal(42, new ArrayAccess(new[] { 0, 42 }, 1).ToInt32());
 
 			Int16Value primary = new Int16Value(0);
 			NullValue secondary = new NullValue(null);
@@ -246,7 +246,7 @@ public partial class ILInterpreter
 			{
 				PointerValue target = new PointerValue(memory, typeof(int));
 				target.SetValue(42);
-				Assert.Equal(42, target.ToInt322());
+				Assert.Equal(42, target.ToInt32());
 				Assert.Equal(42, target.GetRawValue());
 				Assert.True(target.IsAccessor());
 				Marshal.WriteByte(memory, 0xFF);
@@ -271,13 +271,13 @@ public partial class ILInterpreter
 		{
 			Int32Value inner = new Int32Value(5);
 			BarrierValueWrapper wrapper = new BarrierValueWrapper(inner);
-			Assert.Equal(5, wrapper.ToInt322());
+			Assert.Equal(5, wrapper.ToInt32());
 			Assert.Equal(5.0, wrapper.ToDouble());
 			Assert.Equal(typeof(int), wrapper.GetClrType());
 			Assert.Equal(TypeCode.Int32, wrapper.GetTypeCode());
 			Assert.Same(wrapper, wrapper.AsNumeric());
 			wrapper.SetValue(9);
-			Assert.Equal(9, inner.ToInt322());
+			Assert.Equal(9, inner.ToInt32());
 			Assert.True(new BarrierValueWrapper(new ArrayAccess(new int[1], 0)).IsAccessor());
 			Assert.False(wrapper.IsAccessor());
 		}
@@ -301,8 +301,8 @@ public partial class ILInterpreter
 		public void LocationsReadTheirRawValueWhileNarrowKindsWiden()
 		{
 			ArrayAccess element = new ArrayAccess(new[] { uint.MaxValue }, 0);
-			Assert.Equal(4294967295L, element.ToInt642());
-			Assert.Equal(-1, element.ToInt322());
+			Assert.Equal(4294967295L, element.ToInt64());
+			Assert.Equal(-1, element.ToInt32());
 			Assert.Equal(4294967295.0, element.ToDouble());
 			Assert.Equal(-1.0, new UInt32Value(uint.MaxValue).ToDouble());
 			Assert.Equal(TypeCode.UInt32, element.GetTypeCode());
@@ -313,9 +313,9 @@ public partial class ILInterpreter
 		{
 			CompareOps zero = new CompareOps(null, typeof(int*));
 			StackValue ones = CompareOps.SubtractPointerValues(zero, new Int32Value(1), false, true);
-			Assert.Equal(-1L, ones.ToInt642());
-			Assert.Equal(1L, CompareOps.AddPointerValues(ones, new Int32Value(2), false, true).ToInt642());
-			Assert.Equal(1L, CompareOps.AddPointerValues(ones, new Int32Value(2), true, false).ToInt642());
+			Assert.Equal(-1L, ones.ToInt64());
+			Assert.Equal(1L, CompareOps.AddPointerValues(ones, new Int32Value(2), false, true).ToInt64());
+			Assert.Equal(1L, CompareOps.AddPointerValues(ones, new Int32Value(2), true, false).ToInt64());
 			Assert.Throws<OverflowException>(() => CompareOps.SubtractPointerValues(zero, new Int32Value(1), true, true));
 			Assert.Throws<InvalidCastException>(() => CompareOps.AddPointerValues(new Int32Value(1), new Int32Value(2), false, false));
 			Assert.False(zero.ToBoolean());
