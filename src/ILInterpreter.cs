@@ -5,7 +5,7 @@ public partial class ILInterpreter
 {
 	private sealed partial class DoubleValue : CellHandle
 	{
-		private double bdp;
+		private double value;
 
 		/// <summary>
 		/// Floating division never throws: 1/0 gives positive infinity and 0/0 gives NaN.
@@ -49,7 +49,7 @@ public partial class ILInterpreter
 
 		public override object GetRawValue()
 		{
-			return bdp;
+			return value;
 		}
 
 		public override TypeCode GetTypeCode()
@@ -59,22 +59,22 @@ public partial class ILInterpreter
 
 		public override long ToInt64()
 		{
-			return (long)bdp;
+			return (long)value;
 		}
 
 		public override float ToSingle()
 		{
-			return (float)bdp;
+			return (float)value;
 		}
 
 		public override ulong ToUInt64()
 		{
-			return (ulong)bdp;
+			return (ulong)value;
 		}
 
 		public override byte ToByte()
 		{
-			return (byte)bdp;
+			return (byte)value;
 		}
 
 		/// <summary>
@@ -82,22 +82,22 @@ public partial class ILInterpreter
 		/// </summary>
 		public override bool ToBoolean()
 		{
-			return Convert.ToBoolean(bdp);
+			return Convert.ToBoolean(value);
 		}
 
 		public override double ToDouble()
 		{
-			return bdp;
+			return value;
 		}
 
 		public override uint ToUInt32()
 		{
-			return (uint)bdp;
+			return (uint)value;
 		}
 
 		public override int ToInt32()
 		{
-			return (int)bdp;
+			return (int)value;
 		}
 
 		/// <summary>
@@ -115,7 +115,7 @@ public partial class ILInterpreter
 
 		public override sbyte ToSByte()
 		{
-			return (sbyte)bdp;
+			return (sbyte)value;
 		}
 
 		/// <summary>
@@ -127,18 +127,18 @@ public partial class ILInterpreter
 			long result;
 			if (IntPtr.Size == 4)
 			{
-				result = (int)bdp;
+				result = (int)value;
 			}
 			else
 			{
-				result = (long)bdp;
+				result = (long)value;
 			}
 			return new IntPtr(result);
 		}
 
 		public override short ToInt16()
 		{
-			return (short)bdp;
+			return (short)value;
 		}
 
 		public override Type GetClrType()
@@ -160,7 +160,7 @@ public partial class ILInterpreter
 		/// </summary>
 		public override char ToChar()
 		{
-			return (char)(ushort)bdp;
+			return (char)(ushort)value;
 		}
 
 		public static StackValue Negate(StackValue operand)
@@ -171,7 +171,7 @@ public partial class ILInterpreter
 
 		public override StackValue Clone()
 		{
-			return new DoubleValue(bdp);
+			return new DoubleValue(value);
 		}
 
 		/// <summary>
@@ -183,18 +183,18 @@ public partial class ILInterpreter
 			ulong result;
 			if (IntPtr.Size == 4)
 			{
-				result = (uint)bdp;
+				result = (uint)value;
 			}
 			else
 			{
-				result = (ulong)bdp;
+				result = (ulong)value;
 			}
 			return new UIntPtr(result);
 		}
 
 		public override ushort ToUInt16()
 		{
-			return (ushort)bdp;
+			return (ushort)value;
 		}
 
 		public static StackValue Add(StackValue left, StackValue right, bool checkOverflow, bool resolve)
@@ -208,12 +208,12 @@ public partial class ILInterpreter
 
 		public override void SetValue(object obj)
 		{
-			bdp = Convert.ToDouble(obj);
+			value = Convert.ToDouble(obj);
 		}
 
 		public DoubleValue(double value)
 		{
-			bdp = value;
+			this.value = value;
 		}
 	}
 
