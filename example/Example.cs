@@ -13,8 +13,8 @@ public partial class ILInterpreter
 		Console.WriteLine("compare 7 with 2 = " + DoubleValue.Compare(seven, two, false).ToInt32() + " (32: greater)");
 
 		IntPtr buffer = Marshal.AllocHGlobal(16);
-		CompareOps pointer = new CompareOps(Pointer.Box(buffer.ToPointer(), typeof(int*)), typeof(int*));
-		StackValue moved = CompareOps.AddPointerValues(pointer, new Int32Value(8), false, false);
+		BoxedPointerValue pointer = new BoxedPointerValue(Pointer.Box(buffer.ToPointer(), typeof(int*)), typeof(int*));
+		StackValue moved = BoxedPointerValue.AddPointerValues(pointer, new Int32Value(8), false, false);
 		Console.WriteLine("pointer + 8 is " + (moved.ToInt64() - buffer) + " bytes past the buffer, as " + moved.GetClrType());
 		Marshal.FreeHGlobal(buffer);
 
@@ -33,7 +33,7 @@ public partial class ILInterpreter
 
 		(int, int)[] pairs = new (int, int)[2];
 		FieldInfo first = typeof((int, int)).GetField("Item1");
-		new FieldStoreOperation(first, new ArrayAccess(pairs, 1)).SetValue(42);
+		new FieldAccess(first, new ArrayAccess(pairs, 1)).SetValue(42);
 		Console.WriteLine("pairs[1] = " + pairs[1]);
 
 		StackValue day = new EnumValue(DayOfWeek.Friday);

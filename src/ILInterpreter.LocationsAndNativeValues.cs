@@ -106,7 +106,7 @@ public partial class ILInterpreter
         }
     }
 
-    private sealed partial class FieldStoreOperation : Accessor
+    private sealed partial class FieldAccess : Accessor
     {
         private StackValue owner;
 
@@ -114,7 +114,7 @@ public partial class ILInterpreter
 
         public override StackValue Clone()
         {
-            return new FieldStoreOperation(field, owner);
+            return new FieldAccess(field, owner);
         }
 
         public override void SetValue(object value)
@@ -148,7 +148,7 @@ public partial class ILInterpreter
             return field.FieldType;
         }
 
-        public FieldStoreOperation(System.Reflection.FieldInfo field, StackValue owner)
+        public FieldAccess(System.Reflection.FieldInfo field, StackValue owner)
         {
             this.field = field;
             this.owner = owner;

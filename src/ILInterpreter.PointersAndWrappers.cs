@@ -4,7 +4,7 @@ using System.Threading;
 
 public partial class ILInterpreter
 {
-    private sealed partial class CompareOps : CellHandle
+    private sealed partial class BoxedPointerValue : CellHandle
     {
         /// <summary>
         /// Each comparison result is a distinct single bit.
@@ -38,10 +38,10 @@ public partial class ILInterpreter
 
         public static unsafe StackValue AddPointerValues(StackValue left, StackValue right, bool checkOverflow, bool isUnsigned)
         {
-            // One operand must be a CompareOps; the other may be a plain integer. If neither is
-            // one, the cast throws InvalidCastException. The pointer operand's type code picks the
-            // width, with UInt32 meaning 32-bit arithmetic.
-            CompareOps pointer = left as CompareOps ?? (CompareOps)right;
+            // One operand must be a BoxedPointerValue; the other may be a plain integer. If neither
+            // is one, the cast throws InvalidCastException. The pointer operand's type code picks
+            // the width, with UInt32 meaning 32-bit arithmetic.
+            BoxedPointerValue pointer = left as BoxedPointerValue ?? (BoxedPointerValue)right;
             IntPtr address;
             if (pointer.GetTypeCode() == TypeCode.UInt32)
             {
@@ -85,7 +85,7 @@ public partial class ILInterpreter
             // The result is reboxed with the pointer operand's type, so it stays a pointer
             // whichever side held it.
             object boxed = Pointer.Box(address.ToPointer(), pointer.GetClrType());
-            return new CompareOps(boxed, pointer.GetClrType());
+            return new BoxedPointerValue(boxed, pointer.GetClrType());
         }
 
         private static unsafe StackValue WrapNativeInteger(object value)
@@ -107,7 +107,7 @@ public partial class ILInterpreter
 
         public static unsafe StackValue SubtractPointerValues(StackValue left, StackValue right, bool checkOverflow, bool isUnsigned)
         {
-            CompareOps pointer = left as CompareOps ?? (CompareOps)right;
+            BoxedPointerValue pointer = left as BoxedPointerValue ?? (BoxedPointerValue)right;
             IntPtr address;
             if (pointer.GetTypeCode() == TypeCode.UInt32)
             {
@@ -146,7 +146,7 @@ public partial class ILInterpreter
                 address = new IntPtr(difference);
             }
             object boxed = Pointer.Box(address.ToPointer(), pointer.GetClrType());
-            return new CompareOps(boxed, pointer.GetClrType());
+            return new BoxedPointerValue(boxed, pointer.GetClrType());
         }
 
         public override UIntPtr ToNativeUInt()
@@ -166,7 +166,7 @@ public partial class ILInterpreter
 
         public static StackValue CompareValues(StackValue left, StackValue right, bool isUnsigned)
         {
-            CompareOps pointer = left as CompareOps ?? (CompareOps)right;
+            BoxedPointerValue pointer = left as BoxedPointerValue ?? (BoxedPointerValue)right;
             int result;
             if (pointer.GetTypeCode() == TypeCode.UInt32)
             {
@@ -232,7 +232,7 @@ public partial class ILInterpreter
         {
             // The clone shares the same box, and the constructor derives a fresh integer view from
             // it.
-            return new CompareOps(boxedValue, valueType);
+            return new BoxedPointerValue(boxedValue, valueType);
         }
 
         public override float ToSingle()
@@ -240,7 +240,7 @@ public partial class ILInterpreter
             return inner.ToSingle();
         }
 
-        public CompareOps(object value, Type type)
+        public BoxedPointerValue(object value, Type type)
         {
             boxedValue = value;
             valueType = type;
@@ -248,7 +248,7 @@ public partial class ILInterpreter
         }
     }
 
-    private sealed partial class HandleValue : CellHandle
+    private sealed partial class StructValue : CellHandle
     {
         private object wrappedObject;
 
@@ -287,7 +287,7 @@ public partial class ILInterpreter
                     field.SetValue(copy, field.GetValue(wrappedObject));
                 }
             }
-            return new HandleValue(copy);
+            return new StructValue(copy);
         }
 
         public override Type GetClrType()
@@ -296,7 +296,7 @@ public partial class ILInterpreter
             return typeof(ValueType);
         }
 
-        public HandleValue(object wrappedObject)
+        public StructValue(object wrappedObject)
         {
             this.wrappedObject = wrappedObject;
         }

@@ -775,7 +775,7 @@ public partial class ILInterpreter
 		}
 	}
 
-	private sealed partial class NullValue : CellHandle
+	private sealed partial class ObjectValue : CellHandle
 	{
 		private object value;
 
@@ -786,7 +786,7 @@ public partial class ILInterpreter
 
 		public override StackValue Clone()
 		{
-			return new NullValue(value);
+			return new ObjectValue(value);
 		}
 
 		public override Type GetClrType()
@@ -836,13 +836,13 @@ public partial class ILInterpreter
 			return new Int32Value(result);
 		}
 
-		public NullValue(object value)
+		public ObjectValue(object value)
 		{
 			this.value = value;
 		}
 	}
 
-	private sealed partial class CompareOps : CellHandle
+	private sealed partial class BoxedPointerValue : CellHandle
 	{
 		private Type valueType;
 

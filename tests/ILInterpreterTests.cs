@@ -28,9 +28,9 @@ public partial class ILInterpreter
 	{
 		private static readonly FieldInfo PointX = typeof(Point).GetField("X");
 
-		private static unsafe CompareOps PointerTo(IntPtr address, Type type)
+		private static unsafe BoxedPointerValue PointerTo(IntPtr address, Type type)
 		{
-			return new CompareOps(Pointer.Box(address.ToPointer(), type), type);
+			return new BoxedPointerValue(Pointer.Box(address.ToPointer(), type), type);
 		}
 
 		[Fact]
@@ -55,21 +55,21 @@ public partial class ILInterpreter
 			IntPtr buffer = Marshal.AllocHGlobal(16);
 			try
 			{
-				CompareOps p = PointerTo(buffer, typeof(int*));
-				StackValue sum = CompareOps.AddPointerValues(p, new Int32Value(8), false, false);
+				BoxedPointerValue p = PointerTo(buffer, typeof(int*));
+				StackValue sum = BoxedPointerValue.AddPointerValues(p, new Int32Value(8), false, false);
 				Assert.Equal(buffer + 8, sum.ToIntPtr());
 				Assert.Equal(typeof(int*), sum.GetClrType());
-				Assert.Equal(buffer + 8, CompareOps.AddPointerValues(new Int64Value(8), p, false, false).ToIntPtr());
-				Assert.Equal(8, CompareOps.SubtractPointerValues(sum, p, false, false).ToInt64());
-				Assert.Equal(64, CompareOps.CompareValues(p, sum, false).ToInt32());
-				Assert.Equal(4, CompareOps.CompareValues(p, p.Clone(), false).ToInt32());
+				Assert.Equal(buffer + 8, BoxedPointerValue.AddPointerValues(new Int64Value(8), p, false, false).ToIntPtr());
+				Assert.Equal(8, BoxedPointerValue.SubtractPointerValues(sum, p, false, false).ToInt64());
+				Assert.Equal(64, BoxedPointerValue.CompareValues(p, sum, false).ToInt32());
+				Assert.Equal(4, BoxedPointerValue.CompareValues(p, p.Clone(), false).ToInt32());
 
-				CompareOps ones = PointerTo(new IntPtr(-1), typeof(int*));
-				Assert.Equal(32, CompareOps.CompareValues(ones, new Int32Value(1), true).ToInt32());
-				Assert.Equal(64, CompareOps.CompareValues(ones, new Int32Value(1), false).ToInt32());
-				Assert.Throws<OverflowException>(() => CompareOps.AddPointerValues(ones, new Int32Value(1), true, true));
+				BoxedPointerValue ones = PointerTo(new IntPtr(-1), typeof(int*));
+				Assert.Equal(32, BoxedPointerValue.CompareValues(ones, new Int32Value(1), true).ToInt32());
+				Assert.Equal(64, BoxedPointerValue.CompareValues(ones, new Int32Value(1), false).ToInt32());
+				Assert.Throws<OverflowException>(() => BoxedPointerValue.AddPointerValues(ones, new Int32Value(1), true, true));
 
-				p.SetValue(((CompareOps)sum).GetRawValue());
+				p.SetValue(((BoxedPointerValue)sum).GetRawValue());
 				Assert.Equal((long)buffer + 8, p.ToInt64());
 				Assert.Equal(TypeCode.UInt64, p.GetTypeCode());
 				Assert.True(p.ToBoolean());
@@ -85,10 +85,10 @@ public partial class ILInterpreter
 		public void ObjectReferencesCompareAndTest()
 		{
 			object one = 1;
-			Assert.Equal(4, NullValue.CompareObjects(new NullValue(one), new NullValue(one)).ToInt32());
-			Assert.Equal(64, NullValue.CompareObjects(new NullValue(1), new NullValue(1)).ToInt32());
-			Assert.Equal(32, NullValue.CompareObjects(new NullValue(one), new NullValue(null)).ToInt32());
-			Assert.Equal(4, NullValue.CompareObjects(new NullValue(null), new NullValue(null)).ToInt32());
+			Assert.Equal(4, ObjectValue.CompareObjects(new ObjectValue(one), new ObjectValue(one)).ToInt32());
+			Assert.Equal(64, ObjectValue.CompareObjects(new ObjectValue(1), new ObjectValue(1)).ToInt32());
+			Assert.Equal(32, ObjectValue.CompareObjects(new ObjectValue(one), new ObjectValue(null)).ToInt32());
+			Assert.Equal(4, ObjectValue.CompareObjects(new ObjectValue(null), new ObjectValue(null)).ToInt32());
 
 			StringValue text = new StringValue("a");
 			text.SetValue(null);
@@ -171,19 +171,19 @@ public partial class ILInterpreter
 		[Fact]
 		public void CloningValues()
 		{
-			HandleValue handle = new HandleValue(new Point { X = 1, Y = 2 });
-			StackValue copy = handle.Clone();
-			Assert.NotSame(handle.GetRawValue(), copy.GetRawValue());
-			Assert.Equal(handle.GetRawValue(), copy.GetRawValue());
+			StructValue point = new StructValue(new Point { X = 1, Y = 2 });
+			StackValue copy = point.Clone();
+			Assert.NotSame(point.GetRawValue(), copy.GetRawValue());
+			Assert.Equal(point.GetRawValue(), copy.GetRawValue());
 			copy.SetFieldValue(PointX, 9);
 			Assert.Equal(9, ((Point)copy.GetRawValue()).X);
-			Assert.Equal(1, ((Point)handle.GetRawValue()).X);
-			Assert.Throws<ArgumentException>(() => handle.SetValue("text"));
-			Assert.Equal(typeof(ValueType), handle.GetClrType());
+			Assert.Equal(1, ((Point)point.GetRawValue()).X);
+			Assert.Throws<ArgumentException>(() => point.SetValue("text"));
+			Assert.Equal(typeof(ValueType), point.GetClrType());
 
 			ArrayAdapter array = new ArrayAdapter(new int[2]);
 			Assert.Same(array.GetRawValue(), array.Clone().GetRawValue());
-			CompareOps pointer = PointerTo(new IntPtr(16), typeof(int*));
+			BoxedPointerValue pointer = PointerTo(new IntPtr(16), typeof(int*));
 			Assert.Same(pointer.GetRawValue(), pointer.Clone().GetRawValue());
 
 			StackValue[] originals = { new Int32Value(3), new DoubleValue(3), new EnumValue(DayOfWeek.Wednesday) };
@@ -202,13 +202,13 @@ public partial class ILInterpreter
 		public void LoadingAndStoringThroughLocations()
 		{
 			Point[] points = new Point[2];
-			FieldStoreOperation field = new FieldStoreOperation(PointX, new ArrayAccess(points, 1));
+			FieldAccess field = new FieldAccess(PointX, new ArrayAccess(points, 1));
 			field.SetValue(7);
 			Assert.Equal(7, points[1].X);
 			Assert.True(field.IsAccessor());
 
 			Box box = new Box();
-			new FieldStoreOperation(typeof(Box).GetField("X"), new NullValue(box)).SetValue(3);
+			new FieldAccess(typeof(Box).GetField("X"), new ObjectValue(box)).SetValue(3);
 			Assert.Equal(3, box.X);
 
 			byte[] bytes = new byte[1];
@@ -223,16 +223,16 @@ public partial class ILInterpreter
 			Assert.Equal(42, new ArrayAccess(new[] { 0, 42 }, 1).ToInt32());
 
 			Int16Value primary = new Int16Value(0);
-			NullValue secondary = new NullValue(null);
+			ObjectValue secondary = new ObjectValue(null);
 			DualValueAccessor dual = new DualValueAccessor(primary, secondary);
 			dual.SetValue(7);
 			Assert.Equal((short)7, primary.GetRawValue());
 			Assert.Equal((short)7, secondary.GetRawValue());
 			Assert.True(dual.IsAccessor());
 			Assert.True(dual.ToBoolean());
-			Assert.False(new DualValueAccessor(new Int32Value(0), new NullValue(null)).ToBoolean());
+			Assert.False(new DualValueAccessor(new Int32Value(0), new ObjectValue(null)).ToBoolean());
 
-			HandleValue inner = new HandleValue(new Point());
+			StructValue inner = new StructValue(new Point());
 			ForwardingAdapter forward = new ForwardingAdapter(inner);
 			forward.SetFieldValue(PointX, 5);
 			Assert.Equal(5, ((Point)forward.GetRawValue()).X);
@@ -258,7 +258,7 @@ public partial class ILInterpreter
 
 				Marshal.StructureToPtr(new Point { X = 11, Y = 12 }, memory, false);
 				StackValue owner = PointerTo(memory, typeof(Point*));
-				Assert.Equal(11, new FieldStoreOperation(PointX, owner).GetRawValue());
+				Assert.Equal(11, new FieldAccess(PointX, owner).GetRawValue());
 			}
 			finally
 			{
@@ -311,13 +311,13 @@ public partial class ILInterpreter
 		[Fact]
 		public void PointerArithmeticWrapsOnlyUnchecked()
 		{
-			CompareOps zero = new CompareOps(null, typeof(int*));
-			StackValue ones = CompareOps.SubtractPointerValues(zero, new Int32Value(1), false, true);
+			BoxedPointerValue zero = new BoxedPointerValue(null, typeof(int*));
+			StackValue ones = BoxedPointerValue.SubtractPointerValues(zero, new Int32Value(1), false, true);
 			Assert.Equal(-1L, ones.ToInt64());
-			Assert.Equal(1L, CompareOps.AddPointerValues(ones, new Int32Value(2), false, true).ToInt64());
-			Assert.Equal(1L, CompareOps.AddPointerValues(ones, new Int32Value(2), true, false).ToInt64());
-			Assert.Throws<OverflowException>(() => CompareOps.SubtractPointerValues(zero, new Int32Value(1), true, true));
-			Assert.Throws<InvalidCastException>(() => CompareOps.AddPointerValues(new Int32Value(1), new Int32Value(2), false, false));
+			Assert.Equal(1L, BoxedPointerValue.AddPointerValues(ones, new Int32Value(2), false, true).ToInt64());
+			Assert.Equal(1L, BoxedPointerValue.AddPointerValues(ones, new Int32Value(2), true, false).ToInt64());
+			Assert.Throws<OverflowException>(() => BoxedPointerValue.SubtractPointerValues(zero, new Int32Value(1), true, true));
+			Assert.Throws<InvalidCastException>(() => BoxedPointerValue.AddPointerValues(new Int32Value(1), new Int32Value(2), false, false));
 			Assert.False(zero.ToBoolean());
 		}
 
@@ -344,7 +344,7 @@ public partial class ILInterpreter
 			Assert.Equal("b", names[0]);
 			Box[] boxes = { new Box() };
 			Box first = boxes[0];
-			new FieldStoreOperation(typeof(Box).GetField("X"), new ArrayAccess(boxes, 0)).SetValue(4);
+			new FieldAccess(typeof(Box).GetField("X"), new ArrayAccess(boxes, 0)).SetValue(4);
 			Assert.Same(first, boxes[0]);
 			Assert.Equal(4, first.X);
 		}
@@ -356,7 +356,7 @@ public partial class ILInterpreter
 			Assert.False(new DoubleValue(-0.0).ToBoolean());
 			Assert.Equal((nint)(-1), new EnumValue(UIntKind.Max).AsIntPtr());
 			Assert.Equal(nuint.MaxValue, new EnumValue(ULongKind.Max).ToNativeUInt());
-			Assert.Null(new HandleValue(null).Clone().GetRawValue());
+			Assert.Null(new StructValue(null).Clone().GetRawValue());
 		}
 	}
 }
