@@ -288,7 +288,7 @@ public partial class ILInterpreter
         /// </summary>
         public override long ToInt64() => this.target.ToInt64();
 
-        private static StackValue CreatePointerValue(IntPtr value)
+        private static StackValue WrapNativeInteger(IntPtr value)
         {
             // The mirror takes the width of the process pointer: Int32Value on 32-bit, Int64Value
             // on 64-bit.
@@ -310,7 +310,7 @@ public partial class ILInterpreter
             // Only a boxed nint unboxes here, and address and target are updated together so the
             // integer conversions match the raw value.
             address = (nint)value;
-            target = CreatePointerValue(address);
+            target = WrapNativeInteger(address);
         }
 
         public override short ToInt16()
@@ -373,9 +373,9 @@ public partial class ILInterpreter
             return ((IntPtr)address).ToPointer();
         }
 
-        public override object ConvertTo(Type type, bool flag)
+        public override object ConvertTo(Type type, bool checkOverflow)
         {
-            return target.ConvertTo(type, flag);
+            return target.ConvertTo(type, checkOverflow);
         }
 
         public override sbyte ToSByte()
@@ -396,7 +396,7 @@ public partial class ILInterpreter
         public NativeIntValue(nint address)
         {
             this.address = address;
-            target = CreatePointerValue(this.address);
+            target = WrapNativeInteger(this.address);
         }
     }
 
@@ -414,7 +414,7 @@ public partial class ILInterpreter
         public override void SetValue(object value)
         {
             address = (nuint)value;
-            target = CreateUIntPtrValue(address);
+            target = WrapNativeInteger(address);
         }
 
         public override object GetRawValue()
@@ -482,7 +482,7 @@ public partial class ILInterpreter
             return target.ToSingle();
         }
 
-        private static StackValue CreateUIntPtrValue(UIntPtr value)
+        private static StackValue WrapNativeInteger(UIntPtr value)
         {
             if (IntPtr.Size == 4)
             {
@@ -494,9 +494,9 @@ public partial class ILInterpreter
             return new Int64Value((long)value.ToUInt64());
         }
 
-        public override object ConvertTo(Type type, bool flag)
+        public override object ConvertTo(Type type, bool checkOverflow)
         {
-            return target.ConvertTo(type, flag);
+            return target.ConvertTo(type, checkOverflow);
         }
 
         public override int ToInt32()
@@ -517,7 +517,7 @@ public partial class ILInterpreter
         public NativeUIntValue(nuint address)
         {
             this.address = address;
-            target = CreateUIntPtrValue(this.address);
+            target = WrapNativeInteger(this.address);
         }
     }
 
@@ -541,7 +541,7 @@ public partial class ILInterpreter
             }
 
             enumValue = (Enum)value;
-            underlying = CreateEnumValue(enumValue);
+            underlying = WrapUnderlyingInteger(enumValue);
         }
 
         public override nuint ToNativeUInt()
@@ -568,7 +568,7 @@ public partial class ILInterpreter
             return underlying.Resolve();
         }
 
-        private static StackValue CreateEnumValue(Enum value)
+        private static StackValue WrapUnderlyingInteger(Enum value)
         {
             switch (value.GetTypeCode())
             {
@@ -662,9 +662,9 @@ public partial class ILInterpreter
             return underlying.GetTypeCode();
         }
 
-        public override object ConvertTo(Type type, bool flag)
+        public override object ConvertTo(Type type, bool checkOverflow)
         {
-            return underlying.ConvertTo(type, flag);
+            return underlying.ConvertTo(type, checkOverflow);
         }
 
         public override byte ToByte()
@@ -682,7 +682,7 @@ public partial class ILInterpreter
         public EnumValue(Enum enumValue)
         {
             this.enumValue = enumValue;
-            underlying = CreateEnumValue(this.enumValue);
+            underlying = WrapUnderlyingInteger(this.enumValue);
         }
     }
 

@@ -876,9 +876,9 @@ public partial class ILInterpreter
 		/// Conversions go to the inner cell, while GetRawValue returns the separately held boxed
 		/// value.
 		/// </summary>
-		public override object ConvertTo(Type type, bool flag)
+		public override object ConvertTo(Type type, bool checkOverflow)
 		{
-			return inner.ConvertTo(type, flag);
+			return inner.ConvertTo(type, checkOverflow);
 		}
 
 		public override IntPtr ToIntPtr()
@@ -931,11 +931,11 @@ public partial class ILInterpreter
 		}
 
 		/// <summary>
-		/// Boxes the value as the given primitive type through the matching read. With the flag set
-		/// an integer target is checked, and Convert throws OverflowException when the value does
-		/// not fit. A type that is not primitive gets the raw value.
+		/// Boxes the value as the given primitive type through the matching read. With checkOverflow
+		/// set an integer target is checked, and Convert throws OverflowException when the value
+		/// does not fit. A type that is not primitive gets the raw value.
 		/// </summary>
-		public virtual object ConvertTo(Type type, bool flag)
+		public virtual object ConvertTo(Type type, bool checkOverflow)
 		{
 			if (type == typeof(IntPtr))
 			{
@@ -950,7 +950,7 @@ public partial class ILInterpreter
 				return GetRawValue();
 			}
 			TypeCode code = Type.GetTypeCode(type);
-			if (flag && code != TypeCode.Boolean && code != TypeCode.Single && code != TypeCode.Double)
+			if (checkOverflow && code != TypeCode.Boolean && code != TypeCode.Single && code != TypeCode.Double)
 			{
 				return Convert.ChangeType(ToInt64(), type);
 			}
