@@ -1,4 +1,7 @@
 using System;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Threading;
 
 public partial class ILInterpreter
 {
@@ -9,7 +12,7 @@ public partial class ILInterpreter
             var value = guardedInner.ToUInt64();
             // A full fence after the inner read keeps later loads and stores on this thread from
             // moving ahead of it.
-            System.Threading.Thread.MemoryBarrier();
+            Thread.MemoryBarrier();
 
             return value;
         }
@@ -23,26 +26,26 @@ public partial class ILInterpreter
 
         public override TypeCode GetTypeCode()
         {
-            return this.guardedInner.GetTypeCode();
+            return guardedInner.GetTypeCode();
         }
 
         public override long ToInt64()
         {
             var value = guardedInner.ToInt64();
-            System.Threading.Thread.MemoryBarrier();
+            Thread.MemoryBarrier();
 
             return value;
         }
 
         public override Type GetClrType()
         {
-            return this.guardedInner.GetClrType();
+            return guardedInner.GetClrType();
         }
 
         public override int ToInt32()
         {
             var value = guardedInner.ToInt32();
-            System.Threading.Thread.MemoryBarrier();
+            Thread.MemoryBarrier();
 
             return value;
         }
@@ -50,7 +53,7 @@ public partial class ILInterpreter
         public override ushort ToUInt16()
         {
             var value = guardedInner.ToUInt16();
-            System.Threading.Thread.MemoryBarrier();
+            Thread.MemoryBarrier();
 
             return value;
         }
@@ -58,7 +61,7 @@ public partial class ILInterpreter
         public override byte ToByte()
         {
             var value = guardedInner.ToByte();
-            System.Threading.Thread.MemoryBarrier();
+            Thread.MemoryBarrier();
 
             return value;
         }
@@ -110,7 +113,7 @@ public partial class ILInterpreter
     {
         private StackValue owner;
 
-        private System.Reflection.FieldInfo field;
+        private FieldInfo field;
 
         public override StackValue Clone()
         {
@@ -132,8 +135,7 @@ public partial class ILInterpreter
             // of unmanaged memory and the field is read from that copy.
             if (owner.GetClrType().IsPointer && field.DeclaringType.IsValueType)
             {
-                var pointer = owner.AsIntPtr();
-                instance = System.Runtime.InteropServices.Marshal.PtrToStructure(pointer, field.DeclaringType);
+                instance = Marshal.PtrToStructure(owner.AsIntPtr(), field.DeclaringType);
             }
             else
             {
@@ -148,7 +150,7 @@ public partial class ILInterpreter
             return field.FieldType;
         }
 
-        public FieldAccess(System.Reflection.FieldInfo field, StackValue owner)
+        public FieldAccess(FieldInfo field, StackValue owner)
         {
             this.field = field;
             this.owner = owner;
@@ -161,7 +163,7 @@ public partial class ILInterpreter
 
         private Array array;
 
-        public override void SetFieldValue(System.Reflection.FieldInfo fieldInfo, object value)
+        public override void SetFieldValue(FieldInfo fieldInfo, object value)
         {
             object element = GetRawValue();
             fieldInfo.SetValue(element, value);
@@ -240,7 +242,7 @@ public partial class ILInterpreter
 
     private sealed partial class MethodValue : CellHandle
     {
-        private System.Reflection.MethodBase method;
+        private MethodBase method;
 
         public override object GetRawValue()
         {
@@ -255,9 +257,7 @@ public partial class ILInterpreter
         public override nint AsIntPtr()
         {
             // The entry point comes from the runtime method handle.
-            System.RuntimeMethodHandle handle = method.MethodHandle;
-
-            return handle.GetFunctionPointer();
+            return method.MethodHandle.GetFunctionPointer();
         }
 
         public override bool ToBoolean()
@@ -267,10 +267,10 @@ public partial class ILInterpreter
 
         public override void SetValue(object value)
         {
-            method = (System.Reflection.MethodBase)value;
+            method = (MethodBase)value;
         }
 
-        public MethodValue(System.Reflection.MethodBase method)
+        public MethodValue(MethodBase method)
         {
             this.method = method;
         }
@@ -286,7 +286,7 @@ public partial class ILInterpreter
         /// Integer and floating conversions go through the width-matched mirror, while the pointer
         /// and raw value come from the stored address.
         /// </summary>
-        public override long ToInt64() => this.target.ToInt64();
+        public override long ToInt64() => target.ToInt64();
 
         private static StackValue WrapNativeInteger(IntPtr value)
         {
@@ -335,7 +335,7 @@ public partial class ILInterpreter
 
         public override bool ToBoolean()
         {
-            return (IntPtr)address != IntPtr.Zero;
+            return address != IntPtr.Zero;
         }
 
         public override object GetRawValue()
@@ -370,7 +370,7 @@ public partial class ILInterpreter
 
         public override unsafe void* ToPointer()
         {
-            return ((IntPtr)address).ToPointer();
+            return address.ToPointer();
         }
 
         public override object ConvertTo(Type type, bool checkOverflow)
@@ -434,7 +434,7 @@ public partial class ILInterpreter
 
         public override bool ToBoolean()
         {
-            return (UIntPtr)address != UIntPtr.Zero;
+            return address != UIntPtr.Zero;
         }
 
         public override double ToDouble()
@@ -449,7 +449,7 @@ public partial class ILInterpreter
 
         public override unsafe void* ToPointer()
         {
-            return ((UIntPtr)address).ToPointer();
+            return address.ToPointer();
         }
 
         public override byte ToByte()
@@ -537,7 +537,7 @@ public partial class ILInterpreter
             // A null value is rejected, since the underlying integer could not be derived from it.
             if (value == null)
             {
-                throw new System.ArgumentException();
+                throw new ArgumentException();
             }
 
             enumValue = (Enum)value;
@@ -575,19 +575,19 @@ public partial class ILInterpreter
                 case TypeCode.SByte:
                 case TypeCode.Int16:
                 case TypeCode.Int32:
-                    return new Int32Value(Convert.ToInt32((object)value));
+                    return new Int32Value(Convert.ToInt32(value));
                 case TypeCode.Byte:
                 case TypeCode.UInt16:
                 case TypeCode.UInt32:
                     // Unsigned values are stored bit for bit, so a UInt32 enum value of 4294967295
                     // becomes Int32 -1, while a Byte value of 200 stays 200.
-                    return new Int32Value((int)Convert.ToUInt32((object)value));
+                    return new Int32Value((int)Convert.ToUInt32(value));
                 case TypeCode.Int64:
-                    return new Int64Value(Convert.ToInt64((object)value));
+                    return new Int64Value(Convert.ToInt64(value));
                 case TypeCode.UInt64:
                     // Values above long.MaxValue wrap to negative here; ToUInt64 on the result is
                     // expected to restore the original bits.
-                    return new Int64Value((long)Convert.ToUInt64((object)value));
+                    return new Int64Value((long)Convert.ToUInt64(value));
                 // Enum.GetTypeCode reports the underlying type, so only the eight integer kinds
                 // above are accepted.
                 default:
@@ -695,31 +695,27 @@ public partial class ILInterpreter
         public override char ToChar()
         {
             // Two bytes are read as one UTF-16 code unit.
-            var value = System.Runtime.InteropServices.Marshal.ReadInt16(address);
-
-            return (char)value;
+            return (char)Marshal.ReadInt16(address);
         }
 
         public override int ToInt32()
         {
-            return System.Runtime.InteropServices.Marshal.ReadInt32(address);
+            return Marshal.ReadInt32(address);
         }
 
         public override sbyte ToSByte()
         {
             // The byte is reinterpreted, so 0xFF reads as -1.
-            var value = System.Runtime.InteropServices.Marshal.ReadByte(this.address);
-
-            return (sbyte)value;
+            return (sbyte)Marshal.ReadByte(address);
         }
 
         public override double ToDouble()
         {
             // The 64 bits are reinterpreted as a double, not converted; both steps use the
             // machine's byte order, so the bit pattern is kept.
-            var bytes = System.BitConverter.GetBytes(System.Runtime.InteropServices.Marshal.ReadInt64(address));
+            var bytes = BitConverter.GetBytes(Marshal.ReadInt64(address));
 
-            return System.BitConverter.ToDouble(bytes, 0);
+            return BitConverter.ToDouble(bytes, 0);
         }
 
         public override StackValue Clone()
@@ -729,13 +725,13 @@ public partial class ILInterpreter
 
         public override object GetRawValue()
         {
-            return System.Runtime.InteropServices.Marshal.PtrToStructure(address, elementType);
+            return Marshal.PtrToStructure(address, elementType);
         }
 
         public override void SetValue(object value)
         {
             // The value is converted to the element type first, so only that many bytes are written.
-            System.Runtime.InteropServices.Marshal.StructureToPtr(Convert.ChangeType(value, elementType), address, false);
+            Marshal.StructureToPtr(Convert.ChangeType(value, elementType), address, false);
         }
 
         public override Type GetClrType()

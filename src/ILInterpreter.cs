@@ -1082,7 +1082,7 @@ public partial class ILInterpreter
 
 		public virtual unsafe void* ToPointer()
 		{
-			return ((IntPtr)AsIntPtr()).ToPointer();
+			return AsIntPtr().ToPointer();
 		}
 	}
 
