@@ -9,9 +9,9 @@ public partial class ILInterpreter
         /// <summary>
         /// Each comparison result is a distinct single bit.
         /// </summary>
-        private const int CompareResultEqual = 4;
-        private const int CompareResultGreater = 32;
-        private const int CompareResultLess = 64;
+        public const int CompareResultEqual = 4;
+        public const int CompareResultGreater = 32;
+        public const int CompareResultLess = 64;
 
         public override byte ToByte()
         {

@@ -34,15 +34,15 @@ public partial class ILInterpreter
 			int result;
 			if (x == y)
 			{
-				result = 4;
+				result = BoxedPointerValue.CompareResultEqual;
 			}
 			else if (!(x > y))
 			{
-				result = 64;
+				result = BoxedPointerValue.CompareResultLess;
 			}
 			else
 			{
-				result = 32;
+				result = BoxedPointerValue.CompareResultGreater;
 			}
 			return new Int32Value(result);
 		}
@@ -823,15 +823,15 @@ public partial class ILInterpreter
 			int result;
 			if (x == y)
 			{
-				result = 4;
+				result = BoxedPointerValue.CompareResultEqual;
 			}
 			else if (y != null)
 			{
-				result = 64;
+				result = BoxedPointerValue.CompareResultLess;
 			}
 			else
 			{
-				result = 32;
+				result = BoxedPointerValue.CompareResultGreater;
 			}
 			return new Int32Value(result);
 		}
